@@ -10,7 +10,6 @@ using Agilent.SA.LicenseCommonInterfaces;
 using Xsa.InstConfiguration;
 using Agilent.SA.LicenseHandlerInterfaces;
 using Agilent.Sa.Module.Security;
-using Xsa.InstInterfaces;
 using Agilent.ModularInstruments.TRxModule.Security.SecureStorage;
 using Keysight.SA.InstConfInterfaces;
 

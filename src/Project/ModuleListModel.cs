@@ -1,5 +1,4 @@
 using Agilent.ModularInstruments.TRxModule.Security.SecureStorage;
-using Agilent.Sa.LicenseHandler;
 using Agilent.Sa.Module.Security;
 using Agilent.Sa.SystemBase;
 using Agilent.SA.LicenseHandler;

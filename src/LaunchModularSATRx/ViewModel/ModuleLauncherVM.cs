@@ -14,7 +14,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using Agilent.SA.Types;
 using Agilent.SA.Utils;
 using Keysight.SA.InstConfInterfaces;
 using LaunchModularSA.Controls;

@@ -4,15 +4,10 @@ using System.Diagnostics;
 using System.Linq;
 using System.Text;
 using System.Windows;
-using Agilent.Sa.InstrumentBase;
-using Agilent.Sa.ModuleBase;
 using Agilent.Sa.SystemBase;
 using Agilent.SA.LicenseHandler;
-using Agilent.SA.LicenseHandler.LicInfo;
 using Agilent.SA.Utils;
-using InstConfInterfaces;
 using LaunchUtilities;
-using Xsa;
 using Xsa.InstConfiguration;
 
 namespace LaunchModularSA.Model
