@@ -69,7 +69,6 @@ namespace Agilent.ModularInstruments.TRxModule.Security.SecureStorage
     public sealed class Transceiver
     {
         private byte[] _options = new byte[0];
-        private int _ledStatus;
 
         internal Transceiver(string modelNumber, int index)
         {
@@ -101,8 +100,6 @@ namespace Agilent.ModularInstruments.TRxModule.Security.SecureStorage
         public uint ChallengeCode { get; }
         /// <summary>Stored options: their codes in ASCII, comma separated.</summary>
         public byte[] OptionsInBytes { get { return _options; } }
-        /// <summary>Last LED status set.</summary>
-        public int LEDStatus { get { return _ledStatus; } }
 
         /// <summary>Stores the options.</summary>
         public bool WriteOptions(List<string> options, uint authCode)
@@ -118,10 +115,9 @@ namespace Agilent.ModularInstruments.TRxModule.Security.SecureStorage
             return true;
         }
 
-        /// <summary>Sets the front panel LED status.</summary>
+        /// <summary>Sets the front panel LED status (there is no LED here).</summary>
         public bool SetLEDStatus(int status)
         {
-            _ledStatus = status;
             return true;
         }
     }
