@@ -1,9 +1,11 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Agilent.Sa.SystemBase;
 using Agilent.SA.LicenseHandler;
 using LaunchModularSA.Model;
+using LaunchUtilities;
 using Xunit;
 
 namespace LaunchModularSA.Tests
@@ -84,6 +86,23 @@ namespace LaunchModularSA.Tests
         internal static ModuleConfigModel Module(ModuleListModel modules, string name)
         {
             return modules.ModuleList.Single(module => module.Name == name);
+        }
+
+        /// <summary>Runs action and returns the status messages it reported through DiagStatsUtils.</summary>
+        internal static List<string> StatusMessages(Action action)
+        {
+            var messages = new List<string>();
+            StatusMessageDelegate onStatus = messages.Add;
+            DiagStatsUtils.StatusEvent += onStatus;
+            try
+            {
+                action();
+            }
+            finally
+            {
+                DiagStatsUtils.StatusEvent -= onStatus;
+            }
+            return messages;
         }
 
         public void Dispose()

@@ -5,7 +5,6 @@ using System.Threading;
 using Agilent.Sa.Module.Security;
 using Agilent.SA.LicenseHandler;
 using LaunchModularSA.Model;
-using LaunchUtilities;
 using Xunit;
 using static LaunchModularSA.Tests.LauncherFixture;
 
@@ -75,27 +74,19 @@ namespace LaunchModularSA.Tests
         [Fact]
         public void OptionCodesAreValidatedAndUpgradesNeedALicence()
         {
-            var messages = new List<string>();
-            StatusMessageDelegate onStatus = messages.Add;
-            DiagStatsUtils.StatusEvent += onStatus;
-            try
+            var manager = new ModularSAModuleLicenseManager("M9391A", "MY00000001", LicenseValidator.Instance);
+            List<string> messages = StatusMessages(() =>
             {
-                var manager = new ModularSAModuleLicenseManager("M9391A", "MY00000001", LicenseValidator.Instance);
-
                 Assert.False(manager.AddLicense("B4!"));
-                Assert.Contains(messages, message => message.Contains("invalid character '!'"));
                 Assert.False(manager.AddLicense("M9390A-B40"));
-                Assert.Contains(messages, message => message.Contains("does not start with module model number"));
-
                 Assert.False(manager.AddLicense("m9391a-b85"));
-                Assert.Contains(messages, message => message.Contains("No license to update module option list"));
-                Assert.Equal(0, manager.ApplyUpgradeLicenses(new[] { "M9391A_B85_MU_MY00000001" }));
-                Assert.Equal(new[] { "B40", "FP2" }, manager.LicensedOptionCodes);
-            }
-            finally
-            {
-                DiagStatsUtils.StatusEvent -= onStatus;
-            }
+            });
+
+            Assert.Contains(messages, message => message.Contains("invalid character '!'"));
+            Assert.Contains(messages, message => message.Contains("does not start with module model number"));
+            Assert.Contains(messages, message => message.Contains("No license to update module option list"));
+            Assert.Equal(0, manager.ApplyUpgradeLicenses(new[] { "M9391A_B85_MU_MY00000001" }));
+            Assert.Equal(new[] { "B40", "FP2" }, manager.LicensedOptionCodes);
         }
     }
 }

@@ -131,59 +131,45 @@ namespace LaunchModularSA.Tests
         [Fact]
         public void PortClashIsRefusedWithAStatusMessage()
         {
-            var messages = new List<string>();
-            StatusMessageDelegate onStatus = messages.Add;
-            DiagStatsUtils.StatusEvent += onStatus;
-            try
+            using (ModuleListModel modules = _fixture.LoadConfiguration())
             {
-                using (ModuleListModel modules = _fixture.LoadConfiguration())
+                ModuleConfigModel module = Module(modules, Configured);
+                List<string> messages = StatusMessages(() =>
                 {
-                    ModuleConfigModel module = Module(modules, Configured);
                     module.SocketPort = 5125;
                     module.HiSLIPDev = 1;
+                });
 
-                    Assert.Equal(5025, module.SocketPort);
-                    Assert.Equal(0, module.HiSLIPDev);
-                    Assert.Contains(messages, message => message.Contains("Socket Port to 5125") && message.Contains(Missing));
-                    Assert.Contains(messages, message => message.Contains("HiSLIP Device number to 1"));
+                Assert.Equal(5025, module.SocketPort);
+                Assert.Equal(0, module.HiSLIPDev);
+                Assert.Contains(messages, message => message.Contains("Socket Port to 5125") && message.Contains(Missing));
+                Assert.Contains(messages, message => message.Contains("HiSLIP Device number to 1"));
 
-                    module.PhysicsPort = 7030;
-                    Assert.Equal(7030, module.PhysicsPort);
-                }
-            }
-            finally
-            {
-                DiagStatsUtils.StatusEvent -= onStatus;
+                module.PhysicsPort = 7030;
+                Assert.Equal(7030, module.PhysicsPort);
             }
         }
 
         [Fact]
         public void RenameMovesTheConfigurationAndRefusesBlankOrTakenNames()
         {
-            var messages = new List<string>();
-            StatusMessageDelegate onStatus = messages.Add;
-            DiagStatsUtils.StatusEvent += onStatus;
-            try
+            using (ModuleListModel modules = _fixture.LoadConfiguration())
             {
-                using (ModuleListModel modules = _fixture.LoadConfiguration())
+                ModuleConfigModel module = Module(modules, Configured);
+                List<string> messages = StatusMessages(() =>
                 {
-                    ModuleConfigModel module = Module(modules, Configured);
                     module.Name = "";
                     module.Name = Missing;
-                    Assert.Equal(Configured, module.Name);
-                    Assert.Contains(messages, message => message.Contains("cannot be blank"));
-                    Assert.Contains(messages, message => message.Contains(Missing + " is already in use"));
+                });
+                Assert.Equal(Configured, module.Name);
+                Assert.Contains(messages, message => message.Contains("cannot be blank"));
+                Assert.Contains(messages, message => message.Contains(Missing + " is already in use"));
 
-                    module.Name = "Bench 1";
-                    Assert.Equal("Bench_1", module.Name);
-                    Assert.NotNull(xSAConfiguration.Instance.GetConfiguration("Bench_1"));
-                    Assert.Null(xSAConfiguration.Instance.GetConfiguration(Configured));
-                    Assert.True(module.IsDefault);
-                }
-            }
-            finally
-            {
-                DiagStatsUtils.StatusEvent -= onStatus;
+                module.Name = "Bench 1";
+                Assert.Equal("Bench_1", module.Name);
+                Assert.NotNull(xSAConfiguration.Instance.GetConfiguration("Bench_1"));
+                Assert.Null(xSAConfiguration.Instance.GetConfiguration(Configured));
+                Assert.True(module.IsDefault);
             }
         }
 
