@@ -24,13 +24,6 @@ namespace Agilent.SA.LicenseCommonInterfaces
     /// </summary>
     public sealed class PhysicalLicenseKey
     {
-        /// <summary>Creates a key for a feature and version.</summary>
-        public PhysicalLicenseKey(string feature, string versionText)
-        {
-            Feature = feature;
-            VersionText = versionText;
-        }
-
         /// <summary>Feature name.</summary>
         public string Feature { get; }
         /// <summary>Version, as text.</summary>
