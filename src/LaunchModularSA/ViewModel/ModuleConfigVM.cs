@@ -54,7 +54,13 @@ namespace LaunchModularSA.ViewModel
         /// <summary>The launch types a user can choose, by their shown names.</summary>
         public static IEnumerable<string> LaunchTypes
         {
-            get { return Enum.GetValues(typeof(LaunchTypeEnum)).Cast<LaunchTypeEnum>().Select(t => EnumUtils.GetGuiName(t, t.ToString())); }
+            get { return Enum.GetValues(typeof(LaunchTypeEnum)).Cast<Enum>().Select(GuiName); }
+        }
+
+        /// <summary>The shown name of an enum value.</summary>
+        private static string GuiName(Enum value)
+        {
+            return EnumUtils.GetGuiName(value, value.ToString());
         }
         #endregion
 
@@ -89,7 +95,7 @@ namespace LaunchModularSA.ViewModel
 
         public string Status
         {
-            get { return EnumUtils.GetGuiName(GetStatusType(), GetStatusType().ToString()); }
+            get { return GuiName(GetStatusType()); }
         }
 
         public StatusEnum GetStatusType()
@@ -111,12 +117,12 @@ namespace LaunchModularSA.ViewModel
 
         public string LaunchType
         {
-            get { return EnumUtils.GetGuiName(GetLaunchType(), GetLaunchType().ToString()); }
+            get { return GuiName(GetLaunchType()); }
             set
             {
                 foreach (LaunchTypeEnum launchType in Enum.GetValues(typeof(LaunchTypeEnum)))
                 {
-                    if (EnumUtils.GetGuiName(launchType, launchType.ToString()) == value)
+                    if (GuiName(launchType) == value)
                     {
                         _model.Enabled = (launchType != LaunchTypeEnum.Disabled);
                         if (_model.Enabled)
