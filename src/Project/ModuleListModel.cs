@@ -159,7 +159,7 @@ namespace LaunchModularSA.Model
             }
             else
             {
-                foreach (var transceiver in transceivers)
+                foreach (var transceiver in transceivers ?? new List<Transceiver>())
                 {
                     if (transceiver.ModelNumber.Contains("M9420") || transceiver.ModelNumber.Contains("M9421"))
                     {
@@ -297,7 +297,7 @@ namespace LaunchModularSA.Model
             var upgradedModuleNames = new List<string>();
             foreach (var module in _moduleList)
             {
-                int count = module.DoOptionUpgrade(null);
+                int count = module.DoOptionUpgrade(upgradeLicenseList);
                 if (count > 0)
                 {
                     installedOptionCount += count;

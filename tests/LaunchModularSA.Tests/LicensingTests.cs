@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
@@ -5,6 +6,7 @@ using System.Threading;
 using Agilent.Sa.Module.Security;
 using Agilent.SA.LicenseHandler;
 using LaunchModularSA.Model;
+using LaunchUtilities;
 using Xunit;
 using static LaunchModularSA.Tests.LauncherFixture;
 
@@ -53,6 +55,21 @@ namespace LaunchModularSA.Tests
                 Assert.True(completed.WaitOne(10000));
                 Assert.Equal(0, installed);
                 Assert.False(modules.UpgradeLicensesAvailable);
+
+                // a given list of upgrade licences is checked in place of the installed ones
+                var reports = new ConcurrentQueue<string>();
+                ModularSAReporting.Setup(debugReportMessage: reports.Enqueue);
+                try
+                {
+                    completed.Reset();
+                    modules.ApplyOptionUpgrades(new[] { "M9391A_B85_MU_MY00000001" });
+                    Assert.True(completed.WaitOne(10000));
+                }
+                finally
+                {
+                    ModularSAReportingProxy.Initialize();
+                }
+                Assert.Contains(reports, report => report.EndsWith("'M9391A_B85_MU_MY00000001' is not a valid license"));
             }
         }
 

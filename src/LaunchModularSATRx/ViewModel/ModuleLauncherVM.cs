@@ -1118,8 +1118,8 @@ namespace LaunchModularSA.ViewModel
             procStartInfo.Arguments = arguments;
 
             // make process silent 
-            procStartInfo.CreateNoWindow = true;
-            procStartInfo.UseShellExecute = false;
+            procStartInfo.WindowStyle = ProcessWindowStyle.Hidden;
+            procStartInfo.UseShellExecute = true;
             Process proc = Process.Start(procStartInfo);
 
             // wait for completion and return error code.

@@ -596,24 +596,28 @@ namespace LaunchUtilities {
             }
 
 
+            Thread debugWriteThread;
             lock (m_logStateLock) { // release the thread from wait, and stop it.
                 m_joiningDebugWriteThread = true;
                 Thread.Sleep(10);
                 m_entryReadyForDebugWrite.Set();
-                if (m_debugWriteThread == null) {
+                debugWriteThread = m_debugWriteThread;
+                if (debugWriteThread == null) {
                     return;           // someone already joined?
                 }
+            }
 
-                try {
-                    // Wait until the datalog thread terminates.
-                    m_debugWriteThread.Join();
-                }
-                catch (Exception caught) {
-                    Trace.WriteLine(
-                        String.Format("{0} caught trying to join DebugWriteThread: {1}",
-                            caught.GetType().Name, caught.Message), DebugName);
-                }
+            try {
+                // Wait until the datalog thread terminates (outside the lock that its last write takes).
+                debugWriteThread.Join();
+            }
+            catch (Exception caught) {
+                Trace.WriteLine(
+                    String.Format("{0} caught trying to join DebugWriteThread: {1}",
+                        caught.GetType().Name, caught.Message), DebugName);
+            }
 
+            lock (m_logStateLock) {
                 m_debugWriteThread = null;
                 m_debugWriteQueue.Clear();
                 m_stopDebugWriteThread = m_disposed; // allow another start (reuse instance)
