@@ -22,8 +22,8 @@ namespace Agilent.SA.LicenseHandler
         // but the set accessors would have to be virtual.
         internal short _busNumber;
         internal short _deviceNumber;
-        internal int _slotNumber = (int)-1;
-        internal short _chassisNumber = (short)-1;
+        internal int _slotNumber = -1;
+        internal short _chassisNumber = -1;
         internal uint _challengeCode = 0;
         internal byte[] _licensing;
         internal string _manufacturingId = string.Empty;     // note: TRx and MI use different accessor

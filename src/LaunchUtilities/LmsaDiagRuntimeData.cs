@@ -460,7 +460,7 @@ namespace LaunchUtilities {
                     }
 
                     if (m_logFile != null) {
-                        m_logFile.WriteLine(entry.ToString());
+                        m_logFile.WriteLine(entry);
                         m_consecutiveLogFileErrors = 0;
                     }
                 }
@@ -664,7 +664,7 @@ namespace LaunchUtilities {
                 StringBuilder eventLogRecord = new StringBuilder();
 
                 while (m_debugWriteQueue.Count > 0) {
-                    string traceOuput = null;
+                    string traceOutput = null;
 
                     // The write loop now takes entries out of the queue as they become available
                     // (if only 1 entry, still there)
@@ -672,19 +672,19 @@ namespace LaunchUtilities {
                     // debugger) as fast as they are available.
                     lock (m_logStateLock) {
                         if (m_debugWriteQueue.Count > 0) {
-                            traceOuput = m_debugWriteQueue.Dequeue();
+                            traceOutput = m_debugWriteQueue.Dequeue();
                         }
                     }
 
-                    if (traceOuput != null) {
+                    if (traceOutput != null) {
                         if (m_doDebugOutput) {
-                            Trace.WriteLine(traceOuput, DebugName);
+                            Trace.WriteLine(traceOutput, DebugName);
                         }
                         if (m_logToFile) {
-                            LogEntryToFile(String.Format("{0}: {1}", DebugName, traceOuput));
+                            LogEntryToFile(String.Format("{0}: {1}", DebugName, traceOutput));
                         }
                         if (m_logToEventLog) {
-                            eventLogRecord.AppendLine(traceOuput);
+                            eventLogRecord.AppendLine(traceOutput);
                         }
                     }
                 }

@@ -160,12 +160,12 @@ namespace Agilent.SA.LicenseHandler
                 {
                     // get Hardware ID/license name - no 'loop', make temp variable, use it sequentially 
                     XmlNodeList hwIdElementList = licenseItemNode.GetElementsByTagName("my:HW_ID-FeatureName");
-                    string hwIdAttributeString = hwIdElementList[0].FirstChild.Value.ToString().ToUpper();     // license feature: "MY5230-501"
+                    string hwIdAttributeString = hwIdElementList[0].FirstChild.Value.ToUpper();     // license feature: "MY5230-501"
                     if (!m_licenseDictionary.ContainsKey(hwIdAttributeString))
                     {
                         // get Description
                         hwIdElementList = licenseItemNode.GetElementsByTagName("my:HW_Description");
-                        string hwDescriptionElement = hwIdElementList[0].FirstChild.Value.ToString();        // description "PSA Microwave Software (302 MHz to 3 GHz)"
+                        string hwDescriptionElement = hwIdElementList[0].FirstChild.Value;        // description "PSA Microwave Software (302 MHz to 3 GHz)"
                         // add to the dictionary
                         m_licenseDictionary.Add(hwIdAttributeString, hwDescriptionElement);
                     }
@@ -177,12 +177,12 @@ namespace Agilent.SA.LicenseHandler
                 {
                     // get Software ID/license name - no 'loop', make temp variable, use it sequentially 
                     XmlNodeList hwIdElementList = licenseItemNode.GetElementsByTagName("my:SW_ID-FeatureName");
-                    string hwIdAttributeString = hwIdElementList[0].FirstChild.Value.ToString().ToUpper();  // license feature: "MY5230-501"
+                    string hwIdAttributeString = hwIdElementList[0].FirstChild.Value.ToUpper();  // license feature: "MY5230-501"
                     if (!m_licenseDictionary.ContainsKey(hwIdAttributeString))
                     {
                         // get Description
                         hwIdElementList = licenseItemNode.GetElementsByTagName("my:SW_Description");
-                        string hwDescriptionElement = hwIdElementList[0].FirstChild.Value.ToString();                 // description "PSA Microwave Software (302 MHz to 3 GHz)"
+                        string hwDescriptionElement = hwIdElementList[0].FirstChild.Value;                 // description "PSA Microwave Software (302 MHz to 3 GHz)"
                         // add to the dictionary
                         m_licenseDictionary.Add(hwIdAttributeString, hwDescriptionElement);
                     }

@@ -26,7 +26,7 @@ namespace LaunchModularSA.Controls
         }
         internal void PerformMaintenance(V moduleList, Action<bool> OnComplete = null)
         {
-            _maintenanceTaskViewModel.PerformMaintenaceTask(moduleList, OnComplete);
+            _maintenanceTaskViewModel.PerformMaintenanceTask(moduleList, OnComplete);
         }
         protected override void Dispose(bool disposing)
         {

@@ -125,8 +125,7 @@ namespace LaunchModularSA.Model
             }
             set
             {
-                IProcessConfigMaintenance tempConfig = _module.ProcessConfig;
-                tempConfig.DisplayName = value;
+                _module.ProcessConfig.DisplayName = value;
             }
         }
 
@@ -138,8 +137,7 @@ namespace LaunchModularSA.Model
             }
             set
             {
-                IProcessConfigMaintenance tempConfig = _module.ProcessConfig;
-                tempConfig.Enabled = value;
+                _module.ProcessConfig.Enabled = value;
  
              }
         }
@@ -152,8 +150,7 @@ namespace LaunchModularSA.Model
             }
             set
             {
-                IProcessConfigMaintenance tempConfig = _module.ProcessConfig;
-                tempConfig.LaunchType = value;
+                _module.ProcessConfig.LaunchType = value;
 
             }
         }
@@ -208,11 +205,11 @@ namespace LaunchModularSA.Model
                 IProcessConfigMaintenance tempConfig = _module.ProcessConfig;
 
                 //Check if the new value is valid.
-                CollisionInfo daTelnetPortCollisionInfo;
-                xSAConfiguration.MaintenanceInstance.ValidTelnetPort(value, tempConfig, out daTelnetPortCollisionInfo, false);
-                if (daTelnetPortCollisionInfo.Collided)
+                CollisionInfo collisionInfo;
+                xSAConfiguration.MaintenanceInstance.ValidTelnetPort(value, tempConfig, out collisionInfo, false);
+                if (collisionInfo.Collided)
                 {
-                    DiagStatsUtils.ReportStatus(TraceLevel.Warning, this, String.Format("Cannot set Telnet Port to {0} because it is already in use by {1}'s {2}", value, daTelnetPortCollisionInfo.ConfigName, daTelnetPortCollisionInfo.ItemName), null);
+                    DiagStatsUtils.ReportStatus(TraceLevel.Warning, this, String.Format("Cannot set Telnet Port to {0} because it is already in use by {1}'s {2}", value, collisionInfo.ConfigName, collisionInfo.ItemName), null);
                     return;
                 }
                 tempConfig.TelnetPort = value;

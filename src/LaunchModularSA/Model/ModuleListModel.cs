@@ -30,7 +30,7 @@ namespace LaunchModularSA.Model
         bool _optionUpdateInProcess;
         bool _disposed;
         SortedSet<ModuleConfigModel> _moduleList = new SortedSet<ModuleConfigModel>();
-        SortedSet<ModuleConfigModel> _installedmoduleList = new SortedSet<ModuleConfigModel>();
+        SortedSet<ModuleConfigModel> _installedModuleList = new SortedSet<ModuleConfigModel>();
         DateTime _lastUpgradeAvailableCheck = DateTime.MinValue;
         bool _initialUpgradeLicenseCheckRequired = true;
         object _stateLock = new object();
@@ -81,7 +81,7 @@ namespace LaunchModularSA.Model
                 {
                     foreach (var session in sessions)
                     {
-                        var family = ProductNames.GetProductFamilyFromModelNumber(session.ModelName, m_unknowValueHandler);
+                        var family = ProductNames.GetProductFamilyFromModelNumber(session.ModelName, _unknownValueHandler);
                         if (ProductFamilyEnum.ModularSA == family)
                         {
                             pxiSessions.Add(session);
@@ -164,7 +164,7 @@ namespace LaunchModularSA.Model
                     if (transceiver.ModelNumber.Contains("M9420") || transceiver.ModelNumber.Contains("M9421"))
                     {
                         ModuleSSBase trxModule = new ModuleTrxSS(transceiver);
-                        var trxId = new ModuleUniqueID(trxModule, transceiver.Slot, transceiver.ChassisNum, transceiver.PXIAddress, (short)(-1));
+                        var trxId = new ModuleUniqueID(trxModule, transceiver.Slot, transceiver.ChassisNum, transceiver.PXIAddress, -1);
                         if (uniqueIds.ContainsKey(trxId))
                             uniqueIds[trxId].SetInstalledModule(trxModule);
                         else
@@ -180,7 +180,7 @@ namespace LaunchModularSA.Model
                 {
                     _moduleList.Add(module);
                     if (uniqueId.InstalledModule != null)
-                        _installedmoduleList.Add(module);
+                        _installedModuleList.Add(module);
                 }
             }
         }
@@ -202,7 +202,7 @@ namespace LaunchModularSA.Model
             {
                 lock (_stateLock)
                 {
-                    return _installedmoduleList.ToArray();
+                    return _installedModuleList.ToArray();
                 }
             }
         }
@@ -366,7 +366,7 @@ namespace LaunchModularSA.Model
         {
         }
 
-        static ProductNames.OnUnknownValueDelegate m_unknowValueHandler = new ProductNames.OnUnknownValueDelegate(OnProductNamesValueError);
+        static ProductNames.OnUnknownValueDelegate _unknownValueHandler = new ProductNames.OnUnknownValueDelegate(OnProductNamesValueError);
 
         internal delegate void UpgradeAvailableChangedEvent(bool updatesAvailable);
 
@@ -495,7 +495,7 @@ namespace LaunchModularSA.Model
         public int CompareTo(Agilent.SA.LicenseHandler.ModuleSSBase other)
         {
             // replace Null ModelNumber or Null SerialNumber with default value.
-            var otherModel = (String.IsNullOrEmpty(other.ModelNumber)) ? xSAConfiguration.Instance.CurrentFamilyConfig.ModelNumber : other.ModelNumber; ;
+            var otherModel = (String.IsNullOrEmpty(other.ModelNumber)) ? xSAConfiguration.Instance.CurrentFamilyConfig.ModelNumber : other.ModelNumber;
             var otherSerial = (String.IsNullOrEmpty(other.SerialNumber)) ? xSAConfiguration.Instance.CurrentFamilyConfig.SerialNumber : other.SerialNumber;
             
             int result = 0;
@@ -563,8 +563,7 @@ namespace LaunchModularSA.Model
             xSAConfiguration.MaintenanceInstance.RemoveConfig(_procConfig.ConfigurationName);
 
             // create a new process configuration instance using all parameters from current instance
-            var currentConfig = _procConfig;
-            var newConfig = xSAConfiguration.MaintenanceInstance.CreateProcessConfiguration(configName, rawConfigName, currentConfig);
+            var newConfig = xSAConfiguration.MaintenanceInstance.CreateProcessConfiguration(configName, rawConfigName, _procConfig);
 
             // cache the new name
             xSAConfiguration.MaintenanceInstance.AddConfig(newConfig);

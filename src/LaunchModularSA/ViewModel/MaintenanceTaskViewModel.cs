@@ -61,7 +61,7 @@ namespace LaunchModularSA.ViewModel
         /// <summary>
         /// Runs the task while its view is shown; then calls onComplete with true unless a shutdown is needed.
         /// </summary>
-        internal void PerformMaintenaceTask(V moduleList, Action<bool> onComplete)
+        internal void PerformMaintenanceTask(V moduleList, Action<bool> onComplete)
         {
             SetModuleList(moduleList);
             _maintenanceInProcess = true;

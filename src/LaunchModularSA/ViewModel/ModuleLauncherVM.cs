@@ -15,7 +15,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using Agilent.SA.Utils;
-using Keysight.SA.InstConfInterfaces;
 using LaunchModularSA.Controls;
 using LaunchModularSA.Model;
 using LaunchUtilities;
@@ -70,11 +69,11 @@ namespace LaunchModularSA.ViewModel
             if (!_showChassisNumber)
             {
                 GridViewColumnCollection gridViewColumns = ((GridView)_mainWindow._moduleList.View).Columns;
-                foreach (GridViewColumn columns in gridViewColumns)
+                foreach (GridViewColumn column in gridViewColumns)
                 {
-                    if (columns.Header.ToString() == "Chassis Number")
+                    if (column.Header.ToString() == "Chassis Number")
                     {
-                        columns.Width = 0;
+                        column.Width = 0;
                         break;
                     }
                 }
@@ -499,23 +498,23 @@ namespace LaunchModularSA.ViewModel
                 _advancedSettingsColumns.Clear();
 
                 // Go through all the target columns and add them to a sorted list for removal operation for that view.
-                foreach (GridViewColumn columns in gridViewColumns)
+                foreach (GridViewColumn column in gridViewColumns)
                 {
-                    if (columns.Header.ToString() == "Telnet Port" || columns.Header.ToString() == "Socket Port" ||
-                        columns.Header.ToString() == "Physics Port" || columns.Header.ToString() == "HiSLIP Dev" ||
-                        columns.Header.ToString() == "Serial Number" || columns.Header.ToString() == "Launch Type")
+                    if (column.Header.ToString() == "Telnet Port" || column.Header.ToString() == "Socket Port" ||
+                        column.Header.ToString() == "Physics Port" || column.Header.ToString() == "HiSLIP Dev" ||
+                        column.Header.ToString() == "Serial Number" || column.Header.ToString() == "Launch Type")
                     {
-                        columnIndex = gridViewColumns.IndexOf(columns);
+                        columnIndex = gridViewColumns.IndexOf(column);
 
                         // Index can be zero and it is still valid so it has to check for -1
                         if (-1 != columnIndex)
                         {
                             advancedFieldViewList.Add(columnIndex, columnIndex);
-                            _advancedSettingsColumns.Add(columnIndex, columns);
+                            _advancedSettingsColumns.Add(columnIndex, column);
                         }
                         else
                         {
-                            PostStatusMessage(string.Format("The column {0} doesn't exist", columns.Header.ToString()));
+                            PostStatusMessage(string.Format("The column {0} doesn't exist", column.Header.ToString()));
                         }
                     }
                 }
@@ -611,7 +610,7 @@ namespace LaunchModularSA.ViewModel
             var textContent = contentText as string;
             if (!string.IsNullOrEmpty(textContent))
             {
-                Clipboard.SetText((string)contentText);
+                Clipboard.SetText(textContent);
             }
         }
 
@@ -630,7 +629,7 @@ namespace LaunchModularSA.ViewModel
         {
             _moduleLicensesWindow = new ModuleLicensesWindow();
             _moduleLicensesWindow.DataContext = this;
-            _moduleLicensesWindow.AppHostID.Text = ((IxSAHostID)xSAConfig.Instance).HostId;
+            _moduleLicensesWindow.AppHostID.Text = xSAConfig.Instance.HostId;
 
             // Attach the cancel event that will look at the management class and see if it can close or not
             _moduleLicensesWindow.Closing += CancelClosing;
@@ -689,7 +688,7 @@ namespace LaunchModularSA.ViewModel
             proc = new System.Diagnostics.ProcessStartInfo();
             proc.FileName = Assembly.GetExecutingAssembly().Location;
             proc.Arguments = "/TwiceLaunch";
-            var x = Process.Start(proc);
+            Process.Start(proc);
 
 
             FireExitNow();
@@ -741,10 +740,6 @@ namespace LaunchModularSA.ViewModel
         private Dictionary<string, bool> CreateSpecificList(CommandLineArguments arguments, out int errorCode)
         {
             errorCode = -3; // blanket error indicating that item is not in installed list.
-            short BusNumber = arguments.BusNumber;
-            short DeviceNumber = arguments.DeviceNumber;
-            short ChassisNumber = arguments.ChassisNumber;
-            short SlotNumber = arguments.SlotNumber;
             CommandLineArguments.NumberType addressType = arguments.AddressType;
 
             // go through the installed modules and return config of the specific item passed in.
@@ -753,12 +748,12 @@ namespace LaunchModularSA.ViewModel
             {
                 foreach (ModuleConfigVM configVM in _installedModuleVMList)
                 {
-                    if (configVM.BusNumber == BusNumber && configVM.DeviceNumber == DeviceNumber)
+                    if (configVM.BusNumber == arguments.BusNumber && configVM.DeviceNumber == arguments.DeviceNumber)
                     {
                         // format of errors - if less than zero an error condition code - if greater that zero, its the hisliped required, IF 0, not possible with hislip.
                         if (configVM.IsRunning)
                             errorCode = configVM.HiSLIPDev;
-                        else if (EnumUtils.GetGuiName(LaunchTypeEnum.Disabled, LaunchTypeEnum.Disabled.ToString()).ToString() == configVM.LaunchType)
+                        else if (EnumUtils.GetGuiName(LaunchTypeEnum.Disabled, LaunchTypeEnum.Disabled.ToString()) == configVM.LaunchType)
                             errorCode = -2;
                         else
                         {
@@ -775,12 +770,12 @@ namespace LaunchModularSA.ViewModel
                 {
                     try
                     {
-                        if (ChassisNumber == short.Parse(configVM.ChassisNumber) && SlotNumber == short.Parse(configVM.SlotNumber))
+                        if (arguments.ChassisNumber == short.Parse(configVM.ChassisNumber) && arguments.SlotNumber == short.Parse(configVM.SlotNumber))
                         {
                             // format of errors - if less than zero an error condition code - if greater that zero, its the hisliped required, IF 0, not possible with hislip.
                             if (configVM.IsRunning)
                                 errorCode = configVM.HiSLIPDev;
-                            else if (EnumUtils.GetGuiName(LaunchTypeEnum.Disabled, LaunchTypeEnum.Disabled.ToString()).ToString() == configVM.LaunchType)
+                            else if (EnumUtils.GetGuiName(LaunchTypeEnum.Disabled, LaunchTypeEnum.Disabled.ToString()) == configVM.LaunchType)
                                 errorCode = -2;
                             else
                             {
@@ -1270,25 +1265,25 @@ namespace LaunchModularSA.ViewModel
             int processCode = 0;
             if (!startFromLaunchModules)
             {
-                if (-9 != OnUpdateConfigFile())
+                if (NoActionTakenFlag != OnUpdateConfigFile())
                     return 0;
 
                 OnInstallUpgradeLicenses();
-                if (!(xSAConfig.Instance as IxSAConfiguration).IsSimulatedPhysics)
+                if (!xSAConfig.Instance.IsSimulatedPhysics)
                 {
-                    if (-9 != OnDoUpgradeFPGA())
+                    if (NoActionTakenFlag != OnDoUpgradeFPGA())
                         return OnStartPeriodicUpdateThread();
                 }
             }
 
             processCode = OnLaunchSAViaPXIAddress();
-            if (-9 != processCode)
+            if (NoActionTakenFlag != processCode)
                 return processCode;
 
-            if (-9 != OnLaunchAutoModules())
+            if (NoActionTakenFlag != OnLaunchAutoModules())
                 return 0;
 
-            if (-9 != OnLaunchModulesViaProcessArgument())
+            if (NoActionTakenFlag != OnLaunchModulesViaProcessArgument())
                 return 0;
 
             return OnStartPeriodicUpdateThread();
@@ -1305,7 +1300,7 @@ namespace LaunchModularSA.ViewModel
                 FireExitNow();
                 return 0;
             }
-            return -9;
+            return NoActionTakenFlag;
         }
 
         /// <summary>
@@ -1318,7 +1313,7 @@ namespace LaunchModularSA.ViewModel
                 ViewDispatcher.Dispatcher.BeginInvoke((EmptyDelegate)UpgradeLicenseMaintenance);
                 return 0;
             }
-            return -9;
+            return NoActionTakenFlag;
         }
 
         /// <summary>
@@ -1327,8 +1322,8 @@ namespace LaunchModularSA.ViewModel
         private void UpgradeLicenseMaintenance()
         {
             // start the maintenance with 
-            MaintenanceTaskView<ModuleListModel> updateFPGAView = MaintenanceTaskView<ModuleListModel>.Create<InstallUpgradeLicenseViewModel>();
-            updateFPGAView.PerformMaintenance(_moduleList);
+            MaintenanceTaskView<ModuleListModel> upgradeLicenseView = MaintenanceTaskView<ModuleListModel>.Create<InstallUpgradeLicenseViewModel>();
+            upgradeLicenseView.PerformMaintenance(_moduleList);
         }
 
         /// <summary>
@@ -1339,7 +1334,7 @@ namespace LaunchModularSA.ViewModel
             if (_moduleVMList.Count != 0 && DoUpdateFPGA())
                 return 0;
 
-            return -9;
+            return NoActionTakenFlag;
         }
 
         /// <summary>
@@ -1361,7 +1356,7 @@ namespace LaunchModularSA.ViewModel
                 }
                 return errorCode;
             }
-            return -9;
+            return NoActionTakenFlag;
         }
 
         private void HideMainWindow()
@@ -1399,7 +1394,7 @@ namespace LaunchModularSA.ViewModel
                 return 0;
             }
 
-            return -9;
+            return NoActionTakenFlag;
         }
 
         /// <summary>
@@ -1419,7 +1414,7 @@ namespace LaunchModularSA.ViewModel
                 });
                 return 0;
             }
-            return -9;
+            return NoActionTakenFlag;
         }
 
         /// <summary>
@@ -1513,8 +1508,8 @@ namespace LaunchModularSA.ViewModel
         private bool _launchInProcess = false;
         private bool _copyMasterWaitRequired;                               // indicates for first time startup, that a startup copy of the My Document Master is needed in order to complete successful launch.
 
-        private            // used for advanced settings toggle option for views
-        bool _advancedSettingsVisible = false;
+        // used for advanced settings toggle option for views
+        private bool _advancedSettingsVisible = false;
         bool _showChassisNumber = false;
 
         // dictionary to store last know listview informaton settings.

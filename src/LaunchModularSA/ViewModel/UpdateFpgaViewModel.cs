@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Diagnostics;
 using System.IO;
-using System.Linq;
 using System.Reflection;
 using System.Windows;
 using Agilent.Sa.SystemBase;
@@ -46,7 +45,7 @@ namespace LaunchModularSA.ViewModel
 
         protected override void DoMaintenanceTask()
         {
-            int ec = 0;
+            int exitCode = 0;
             List<string> errorModules = new List<string>();
             string dir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
 
@@ -56,12 +55,12 @@ namespace LaunchModularSA.ViewModel
                 xSAConfiguration.CreateInstance(@"N/A", null, true);
             }
 
-            foreach (IFamilyConfigMaintenance o in xSAConfiguration.MaintenanceInstance.FamilyConfigs.Values)
+            foreach (IFamilyConfigMaintenance familyConfig in xSAConfiguration.MaintenanceInstance.FamilyConfigs.Values)
             {
                 // get registry settings for FPGA directory and the program
                 string firmwareDir = string.Empty;
                 RegHelper.TryGetKeyValue<string>(RegistryKeys.ProductFamilyKey, "FirmwarePath",
-                        o.ProductFamily.ToString(), out firmwareDir, dir, false);
+                        familyConfig.ProductFamily.ToString(), out firmwareDir, dir, false);
 
                 string program = Path.GetFullPath(Path.Combine(firmwareDir, FpgaProgramName));
                 if (!File.Exists(program))
@@ -100,9 +99,9 @@ namespace LaunchModularSA.ViewModel
                     if (p.ExitCode != 0)
                     {
                         errorModules.Add(program);
-                        if (-1 != ec)
+                        if (-1 != exitCode)
                         {
-                            ec = p.ExitCode;
+                            exitCode = p.ExitCode;
                         }
                     }
                 }
@@ -112,7 +111,7 @@ namespace LaunchModularSA.ViewModel
                     DiagStatsUtils.ReportStatus(TraceLevel.Error, this,
                         "Failed to update FPGA via the program:" + program, null);
                     errorModules.Add(program);
-                    ec = -1;
+                    exitCode = -1;
                 }
             }
             PostStatusMessage("Refreshing module state ...");
@@ -122,7 +121,7 @@ namespace LaunchModularSA.ViewModel
                 vm.RefreshProcessConfig();
             }
 
-            if (0 == ec)
+            if (0 == exitCode)
             {
                 DiagStatsUtils.ReportStatus(TraceLevel.Off, this,
                     "FPGA Update complete", null);
@@ -137,8 +136,7 @@ namespace LaunchModularSA.ViewModel
             }
             else
             {
-                var files = from o in errorModules select o;
-                string s = string.Join(",", files.ToArray());
+                string s = string.Join(",", errorModules);
                 DiagStatsUtils.ReportStatus(TraceLevel.Off, this, 
                     "Failed to update FPGA: " + s, null);
             }
