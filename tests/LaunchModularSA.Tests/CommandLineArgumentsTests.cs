@@ -2,7 +2,7 @@ using Xunit;
 
 namespace LaunchModularSA.Tests
 {
-    /// <summary>Job 4 and the start's switches: the command line.</summary>
+    /// <summary>The command line: a PXI VISA address and the start's switches.</summary>
     public class CommandLineArgumentsTests
     {
         [Fact]

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace LaunchModularSA.Tests
 {
-    /// <summary>Job 15: the diagnostics log.</summary>
+    /// <summary>The diagnostics log.</summary>
     [Collection("Launcher")]
     public class DiagnosticsTests : IDebugNamed
     {

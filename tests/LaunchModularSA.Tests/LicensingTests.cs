@@ -12,7 +12,7 @@ using static LaunchModularSA.Tests.LauncherFixture;
 
 namespace LaunchModularSA.Tests
 {
-    /// <summary>Jobs 10, 11 and 12: module licences, upgrades and the options stored in a module.</summary>
+    /// <summary>Module licences, upgrades and the options stored in a module.</summary>
     [Collection("Launcher")]
     public class LicensingTests
     {

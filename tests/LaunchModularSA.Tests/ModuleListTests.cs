@@ -14,7 +14,7 @@ using static LaunchModularSA.Tests.LauncherFixture;
 
 namespace LaunchModularSA.Tests
 {
-    /// <summary>Jobs 1, 2, 3, 5 and 6: the module list, launching, saving and editing.</summary>
+    /// <summary>The module list, launching, saving and editing.</summary>
     [Collection("Launcher")]
     public class ModuleListTests
     {
