@@ -78,7 +78,7 @@ namespace LaunchUtilities {
             if (LaunchModularSA.App.DebugSwitch.TraceInfo) {
                 diagnosticTimer =
                     new TrackedDiagRuntimeIntervalTimer(
-                        LaunchModularSA.App.DebugSwitch.DisplayName + " " + codeSegmentName +
+                        fromClass.DebugName + " " + codeSegmentName +
                         " name=" + entryName,
                         DiagRuntimeCategory.Default, TraceLevel.Verbose);
             }
@@ -209,9 +209,8 @@ namespace LaunchUtilities {
             if (LaunchModularSA.App.DebugSwitch.Level < requiredLevel) return;
 
             IDiagRuntimeData diagStats = GetDiagStats();
-            if (diagStats == null) return;
-
-            diagStats.AddCodeMarker(DiagRuntimeCategory.Default, fromClass.DebugName, msg);
+            if (diagStats != null)
+                diagStats.AddCodeMarker(DiagRuntimeCategory.Default, fromClass.DebugName, msg);
 
             // Debug.WriteLine was already provided, but xSystem wants to group messages by the specified
             // category before sending them (and gets them all somewhere more official than

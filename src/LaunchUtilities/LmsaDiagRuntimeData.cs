@@ -698,8 +698,10 @@ namespace LaunchUtilities {
                 }
 
                 // implemented by StreamWriter
-                if (m_logToFile && m_logFile != null) {
-                    m_logFile.Flush();
+                lock (m_logStateLock) {
+                    if (m_logToFile && m_logFile != null) {
+                        m_logFile.Flush();
+                    }
                 }
             }
         }

@@ -25,6 +25,14 @@ namespace LaunchModularSA.Tests
         [Fact]
         public void ReportsReachTheLogFile()
         {
+            // before any diagnostics service exists, a logged status still reaches the message log
+            var messageLog = new StringWriter();
+            var listener = new TextWriterTraceListener(messageLog);
+            Trace.Listeners.Add(listener);
+            DiagStatsUtils.DebugReportAndLogStatus(TraceLevel.Warning, this, "launch cancelled");
+            Trace.Listeners.Remove(listener);
+            Assert.Contains("DiagnosticsTests: launch cancelled", messageLog.ToString());
+
             string logFile = Path.Combine(_fixture.Folder, "diag.log");
             var diagnostics = new LmsaDiagRuntimeData();
             try
@@ -33,9 +41,12 @@ namespace LaunchModularSA.Tests
                 diagnostics.LogToFile = true;
                 DiagStatsUtils.ReportStatus(TraceLevel.Warning, this, "module list ready");
                 DiagStatsUtils.DebugReportStatus(TraceLevel.Verbose, this, "too detailed for the log");
+                App.DebugSwitch.Level = TraceLevel.Verbose;
+                DiagStatsUtils.ConditionallyCreateDiagTimer(this, "timed", "entry").Dispose();
             }
             finally
             {
+                App.DebugSwitch.Level = TraceLevel.Warning;
                 diagnostics.Dispose();
                 InstrumentServiceProvider.AddService<IDiagRuntimeData>(null);
             }
@@ -43,6 +54,7 @@ namespace LaunchModularSA.Tests
             string log = File.ReadAllText(logFile);
             Assert.Contains("DiagnosticsTests, module list ready", log);
             Assert.DoesNotContain("too detailed", log);
+            Assert.Contains("DiagnosticsTests timed name=entry", log);
         }
     }
 }
