@@ -189,9 +189,16 @@ namespace Agilent.SA.LicenseHandler
 
             ModuleLicenseEntry entry = null;
 
-            if (_licenseCache.ContainsKey(featureOnly))
+            lock (_stateLock)
             {
-                entry = _licenseCache[featureOnly];
+                if (_needsRefresh)
+                {
+                    RefreshCache();
+                }
+                if (_licenseCache.ContainsKey(featureOnly))
+                {
+                    entry = _licenseCache[featureOnly];
+                }
             }
 
             return this.CreateEnableBy(entry);

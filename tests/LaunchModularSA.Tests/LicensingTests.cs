@@ -83,6 +83,7 @@ namespace LaunchModularSA.Tests
 
             Assert.DoesNotContain("FP2", Encoding.ASCII.GetString(stored.Licensing));
             var reader = new ModularSAModuleLicenseManager("M9390A", "MY00000002", LicenseValidator.Instance);
+            Assert.Equal("Enabled by FP2 stored in M9390A module MY00000002", reader.GetEnabledByText("M9390A-FP2"));
             Assert.Equal(new[] { "B25", "FP2" }, reader.LicensedOptionCodes);
             Assert.True(reader.IsFeatureLicensed("m9390a-b25:1.000"));
             Assert.False(reader.IsFeatureLicensed("M9390A-B40"));
