@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Linq;
 using System.Text;
 using System.Threading;
@@ -71,6 +72,19 @@ namespace LaunchModularSA.Tests
                 }
                 Assert.Contains(reports, report => report.EndsWith("'M9391A_B85_MU_MY00000001' is not a valid license"));
             }
+        }
+
+        [Fact]
+        public void DisposingTheListEndsAWaitForUpgradeAvailability()
+        {
+            ModuleListModel modules = _fixture.LoadConfiguration();
+            Assert.False(modules.UpgradeLicensesAreAvailable());
+            Assert.False(modules.UpgradeLicensesAvailable); // the next query is held back for 10 s
+            modules.Dispose();
+
+            Stopwatch wait = Stopwatch.StartNew();
+            modules.UpgradeLicensesAreAvailable(5000);
+            Assert.True(wait.ElapsedMilliseconds < 2000);
         }
 
         [Fact]

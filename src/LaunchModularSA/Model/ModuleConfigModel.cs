@@ -430,8 +430,8 @@ namespace LaunchModularSA.Model
                         }
                         _licenseRefreshRequired = false;
                     }
+                    return _moduleLicenses.ToArray<ModuleLicenseModel>();
                 }
-                return _moduleLicenses.ToArray<ModuleLicenseModel>();
             }
         }
 
@@ -577,8 +577,7 @@ namespace LaunchModularSA.Model
             int licensesAdded = _moduleLicenseManager.ApplyUpgradeLicenses(upgradeLicenseList);
             if (licensesAdded > 0)
             {
-                _licenseRefreshRequired = true;
-                FireLicensesMayHaveChanged();
+                InvalidateLicenses();
             }
             return licensesAdded;
         }

@@ -238,7 +238,14 @@ namespace LaunchModularSA.Model
                 Thread.Sleep(50);
 
             if (_disposed)
+            {
+                lock (_stateLock)
+                {
+                    _availabilityQueryInProcess = false;
+                    _availabilityQueryComplete.Set();
+                }
                 return;
+            }
 
             if (_lastUpgradeAvailableCheck > DateTime.MinValue)
                 DiagStatsUtils.DebugReportTimedStatus(TraceLevel.Verbose, this, "DoUpgradeAvailabilityQuery()", DateTime.Now - _lastUpgradeAvailableCheck);

@@ -150,9 +150,13 @@ namespace LaunchModularSA.ViewModel
                         Thread.Sleep(1000);
                     }
 
-                    if (!string.IsNullOrEmpty(_statusLine))
-                        PostStatusMessage(string.Empty);
-                    _statusBlankerTask = null;
+                    // decide on the view's thread, where messages are posted: a message posted meanwhile is kept
+                    ViewDispatcher.Dispatcher.BeginInvoke((EmptyDelegate)(() =>
+                    {
+                        _statusBlankerTask = null;
+                        if (!string.IsNullOrEmpty(_statusLine))
+                            PostStatusMessage(DateTime.Now < _statusLineExpires ? _statusLine : string.Empty);
+                    }));
                 });
             }
         }
@@ -836,6 +840,7 @@ namespace LaunchModularSA.ViewModel
             if (_launchInProcess)
             {
                 PostStatusMessage("Already launching modules, please wait ...");
+                return;
             }
             _launchInProcess = true;
             NotifyPropertyChanged(() => LaunchInProcess, LaunchInProcess);    // updates depedent command validation using LaunchInProcess property

@@ -88,20 +88,22 @@ namespace LaunchModularSA.ViewModel
                 PostStatusMessage(@"New module is found. Verifying module FPGA ...");
                 try
                 {
-                    Process p = new Process();
-                    p.StartInfo.UseShellExecute = false;
-                    p.StartInfo.FileName = program;
-                    p.StartInfo.Arguments = arguments;
-                    p.Start();
-
-                    // wait until it is done
-                    p.WaitForExit();
-                    if (p.ExitCode != 0)
+                    using (Process p = new Process())
                     {
-                        errorModules.Add(program);
-                        if (-1 != exitCode)
+                        p.StartInfo.UseShellExecute = false;
+                        p.StartInfo.FileName = program;
+                        p.StartInfo.Arguments = arguments;
+                        p.Start();
+
+                        // wait until it is done
+                        p.WaitForExit();
+                        if (p.ExitCode != 0)
                         {
-                            exitCode = p.ExitCode;
+                            errorModules.Add(program);
+                            if (-1 != exitCode)
+                            {
+                                exitCode = p.ExitCode;
+                            }
                         }
                     }
                 }
